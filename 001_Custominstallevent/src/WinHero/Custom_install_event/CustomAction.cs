@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+using System.Reflection;
+
+namespace InstallerCustomAction
+{
+    [RunInstaller(true)]
+    public class CustomAction : Installer
+    {
+        private string[] deleteFilesOrDir = new string[] {
+            "WinHero_Data",             //実行ファイル関連！削除とアンインストールは必須
+            "WinHero.exe",
+            "baselib.dll",
+            "GameAssembly.dll",
+            "latest.json",
+            "UnityCrashHandler64.exe",
+            "UnityPlayer.dll",
+            "CLRPlugin.dll"
+        };
+        private readonly string companyName = "Eltevio Ltd.";
+        private readonly string productName = "winhero";
+        //アンインストーラはMSIの場合は管理者権限が必要。実行が遅くする処理なので、記述を最小限に。
+        public override void Uninstall(System.Collections.IDictionary stateSaver)
+        {
+            base.Uninstall(stateSaver);
+            try
+            {
+                //ランチャーパス
+                string appPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);//実行ファイルのパスを取得する
+                string tempPath = System.IO.Path.GetTempFileName();                                                         //テンポラリパスを取得する
+                string tempPath2 = tempPath + ".bat";
+                string FileData = "";
+                //ゲームデータ(AssetsData,LocalSaveData)フォルダを削除対象
+                if (System.IO.Directory.Exists(GetAssetsDataPath())) {
+                    FileData += "@rmdir /s /q \"" + GetAssetsDataPath() + "\"\r\n";
+                }
+                if (System.IO.Directory.Exists(GetLocaSaveDataPath())) {
+                    FileData += "@rmdir /s /q \"" + GetLocaSaveDataPath() + "\"\r\n";
+                }
+                foreach (var deletePath in deleteFilesOrDir) {
+                    string deletePath2 = appPath + "\\" + deletePath;
+                    if (System.IO.File.Exists(deletePath2)) {
+                        FileData += "@del \"" + deletePath2 + "\"" + "\r\n";
+                    }
+                    else if (System.IO.Directory.Exists(deletePath2)) {
+                        FileData += "@rmdir /s /q \"" + deletePath2 + "\"" + "\r\n";
+                    }
+                }
+                //最後に自分自身も削除
+                if (!string.IsNullOrEmpty(FileData)) {
+                    FileData += "@del \"" + tempPath + "\"" + "\r\n";
+                    System.IO.File.WriteAllText(tempPath2, FileData);
+                    var processStartInfo = new System.Diagnostics.ProcessStartInfo()
+                    {
+                        UseShellExecute = true,
+                        Verb = "runas",
+                        FileName = tempPath2,
+                        WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
+                    };
+                    System.Diagnostics.Process.Start(processStartInfo);
+                }
+            }
+            catch (Exception e)
+            {
+                System.Windows.Forms.MessageBox.Show(e.Message);
+            }
+        }
+        string GetAssetsDataPath() { return GetLocalLowFolderPath() + "\\Unity\\" + companyName.ToUpper().Replace(".", "_") + "_" + productName + "\\"; }
+        string GetLocaSaveDataPath() { return GetLocalLowFolderPath() + "\\" + companyName.ToUpper().Replace(".", "_") + "\\" + productName + "\\"; }
+        string GetLocalLowFolderPath() { return System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "Low"; }
+    }
+}
