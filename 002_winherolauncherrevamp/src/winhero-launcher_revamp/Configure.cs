@@ -147,7 +147,7 @@ namespace WinHeroLauncher {
 				}
 				RegistLaunchPath = Path.GetFullPath(v);
 
-				ClientInstallFolder = Path.GetDirectoryName(RegistLaunchPath) + "\\";
+				ClientInstallFolder = Path.GetDirectoryName(RegistLaunchPath) + Path.DirectorySeparatorChar;
 
 				regStat = ERegistStat.Registed;
 				return true;

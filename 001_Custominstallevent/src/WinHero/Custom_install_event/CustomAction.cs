@@ -43,7 +43,7 @@ namespace InstallerCustomAction
                     FileData += "@rmdir /s /q \"" + GetLocaSaveDataPath() + "\"\r\n";
                 }
                 foreach (var deletePath in deleteFilesOrDir) {
-                    string deletePath2 = appPath + "\\" + deletePath;
+                    string deletePath2 = appPath + Path.DirectorySeparatorChar + deletePath;
                     if (System.IO.File.Exists(deletePath2)) {
                         FileData += "@del \"" + deletePath2 + "\"" + "\r\n";
                     }
@@ -70,8 +70,8 @@ namespace InstallerCustomAction
                 System.Windows.Forms.MessageBox.Show(e.Message);
             }
         }
-        string GetAssetsDataPath() { return GetLocalLowFolderPath() + "\\Unity\\" + companyName.ToUpper().Replace(".", "_") + "_" + productName + "\\"; }
-        string GetLocaSaveDataPath() { return GetLocalLowFolderPath() + "\\" + companyName.ToUpper().Replace(".", "_") + "\\" + productName + "\\"; }
+        string GetAssetsDataPath() { return GetLocalLowFolderPath() + Path.DirectorySeparatorChar + "Unity" + Path.DirectorySeparatorChar + companyName.ToUpper().Replace(".", "_") + "_" + productName + Path.DirectorySeparatorChar; }
+        string GetLocaSaveDataPath() { return GetLocalLowFolderPath() + Path.DirectorySeparatorChar + companyName.ToUpper().Replace(".", "_") + Path.DirectorySeparatorChar + productName + Path.DirectorySeparatorChar; }
         string GetLocalLowFolderPath() { return System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "Low"; }
     }
 }
