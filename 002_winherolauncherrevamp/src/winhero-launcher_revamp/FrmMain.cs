@@ -54,11 +54,6 @@ namespace WinHeroLauncher {
 			}
 		}
 
-		protected override void OnFormClosed(FormClosedEventArgs e) {
-			download?.Dispose();
-			base.OnFormClosed(e);
-		}
-
 		private void SelectInstallFolder() {
 			using (FolderBrowserDialog dlg = new FolderBrowserDialog { Description = CustomString.Msg_SelectInstallFolder }) {
 				if (dlg.ShowDialog(this) == DialogResult.OK) {
