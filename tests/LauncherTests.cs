@@ -230,11 +230,11 @@ namespace WinHeroLauncher.Tests {
 		/// <summary>
 		/// What the stand-in client wrote once it has run: it may end after the launcher.
 		/// </summary>
-		static string ClientArgs(string dir) {
+		static string[] ClientArgs(string dir) {
 			for (int i = 0; i < 100 && (!File.Exists(dir + "/args.txt") || Process.GetProcessesByName("WinHero").Length > 0); i++) {
 				Thread.Sleep(100);
 			}
-			return File.ReadAllText(dir + "/args.txt");
+			return File.ReadAllLines(dir + "/args.txt");
 		}
 
 		[Fact]
@@ -243,8 +243,8 @@ namespace WinHeroLauncher.Tests {
 				server.Files["latest.zip"] = Zip("WinHero.exe", File.ReadAllBytes(Path.Combine(Bin, "WinHero.exe")));
 				string dir = InstalledLauncher(server);
 
-				Launch(dir, "winherozh:a%2Bb%3D%3D");
-				Assert.Equal("--custom_login_token a+b==", ClientArgs(dir));
+				Launch(dir, "winherozh:a%2Bb%3D%3D%20c");
+				Assert.Equal(new[] { "--custom_login_token", "a+b== c" }, ClientArgs(dir));
 			}
 		}
 
@@ -258,7 +258,7 @@ namespace WinHeroLauncher.Tests {
 				string dir = InstalledLauncher(server);
 
 				Process old = Launch(dir, "winherozh:x");
-				Assert.Equal("-pid " + old.Id + " winherozh:x", ClientArgs(dir));
+				Assert.Equal(new[] { "-pid", old.Id.ToString(), "winherozh:x" }, ClientArgs(dir));
 				Assert.Equal(served, File.ReadAllBytes(dir + "/WinHeroLauncher.exe"));
 			}
 		}
@@ -286,7 +286,7 @@ namespace WinHeroLauncher.Tests {
 				Launch(dir, "-unreg");
 				Assert.False(Directory.Exists(RegistryPath + "/ClassesRoot/winherozh"));
 				Assert.False(Directory.Exists(RegistryPath + "/LocalMachine/software/microsoft/windows/currentversion/uninstall/winherozh"));
-				Assert.Equal("@timeout /t 2\r\n@del /f /q \"" + dir + "/\"", File.ReadAllText(dir + "/uninstall.bat"));
+				Assert.Equal("@timeout /t 2\r\n@rd /s /q \"" + dir + "/\"", File.ReadAllText(dir + "/uninstall.bat"));
 			}
 		}
 	}

@@ -45,7 +45,7 @@ namespace WinHeroLauncher {
 			}
 			if (regStat != ERegistStat.Registed) {
 				if (!IsAdministrator()) {
-					if (Runasadmin("-reg")) {
+					if (!Runasadmin("-reg")) {
 						return EResist.RunasCanceled;
 					}
 					return EResist.Runas;
@@ -61,7 +61,7 @@ namespace WinHeroLauncher {
 			}
 			if (regStat == ERegistStat.Registed) {
 				if (!IsAdministrator()) {
-					if (Runasadmin("-unreg")) {
+					if (!Runasadmin("-unreg")) {
 						return EResist.RunasCanceled;
 					}
 					return EResist.Runas;
@@ -156,13 +156,15 @@ namespace WinHeroLauncher {
 
 		private void DelFolder() {
 			string bat = ClientInstallFolder + "/uninstall.bat";
-			string args = "@timeout /t 2\r\n@del /f /q \"" + ClientInstallFolder + "\"";
+			string args = "@timeout /t 2\r\n@rd /s /q \"" + ClientInstallFolder + "\"";
 			File.WriteAllText(bat, args);
 
 			ProcessStartInfo psi = new ProcessStartInfo();
 			psi.UseShellExecute = true;
 			psi.Verb = "runas";
 			psi.FileName = bat;
+			// 消すフォルダの外で実行する(カレントディレクトリは削除できない)。
+			psi.WorkingDirectory = Path.GetTempPath();
 			psi.WindowStyle = ProcessWindowStyle.Hidden;
 			Process p = Process.Start(psi);
 		}

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace WinHeroLauncher {
 	static class CustomString {
-		[DllImport("KERNEL32.DLL")]
+		[DllImport("KERNEL32.DLL", CharSet = CharSet.Unicode)]
 		public static extern uint GetPrivateProfileString(string lpAppName, string lpKeyName, string lpDefault,
 		StringBuilder lpReturnedString, uint nSize, string lpFileName);
 

@@ -103,7 +103,11 @@ namespace WinHeroLauncher {
 			try {
 				using (ZipArchive zip = ZipFile.OpenRead(zipFile)) {
 					foreach (ZipArchiveEntry entry in zip.Entries) {
-						string path = Path.Combine(CustomString.ClientDirectory, entry.FullName);
+						string path = Path.GetFullPath(Path.Combine(CustomString.ClientDirectory, entry.FullName));
+						if (!path.StartsWith(Path.GetFullPath(CustomString.ClientDirectory), StringComparison.Ordinal)) {
+							// クライアントフォルダの外を指すエントリは壊れたファイルとして扱う。
+							throw new InvalidDataException(entry.FullName);
+						}
 						Directory.CreateDirectory(Path.GetDirectoryName(path));
 						if (entry.Name.Length > 0) {
 							// net48のExtractToDirectoryは上書きできないため、1ファイルずつ上書きする。

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -137,7 +138,8 @@ namespace WinHeroLauncher {
 		}
 		private static bool LauchClient(string arg) {
 			string f = Path.GetDirectoryName(Configure.Instance.RegistLaunchPath) + "/" + CustomString.ClientExecute;
-			string a = CustomString.ClientArgPref + " " + arg;
+			// トークンは1つの引数として渡す(Windowsのコマンドライン規則で引用符を付ける)。
+			string a = CustomString.ClientArgPref + (arg == null ? "" : " \"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"");
 
 			if (Configure.IsAdministrator()) {
 				// 管理者権限起動
