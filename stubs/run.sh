@@ -6,10 +6,10 @@
 # LAUNCHER picks the launcher to start (default: the one built here); arguments are passed on.
 set -e
 cd "$(dirname "$0")/.."
-dotnet build -nologo -v q 002_winherolauncherrevamp/src/winhero-launcher_revamp/WinHeroLauncher.csproj
+dotnet build -nologo -v q src/WinHeroLauncher/WinHeroLauncher.csproj
 dotnet build -nologo -v q stubs/WinHero/WinHero.csproj
 gcc -shared -fPIC -o stubs/kernel32/kernel32.so stubs/kernel32/kernel32.c
-built=$PWD/002_winherolauncherrevamp/src/winhero-launcher_revamp/bin/Debug/net48/WinHeroLauncher.exe
+built=$PWD/src/WinHeroLauncher/bin/Debug/net48/WinHeroLauncher.exe
 LAUNCHER=${LAUNCHER:-$built}
 srv=$(mktemp -d)
 cp stubs/launcher_version.json stubs/version.json "$srv"
