@@ -174,9 +174,9 @@ namespace WinHeroLauncher.Tests {
 		}
 
 		[Fact]
-		public void InstallLuncher_copies_the_launcher_and_registers_the_uri_scheme() {
+		public void InstallLauncher_copies_the_launcher_and_registers_the_uri_scheme() {
 			Configure config = new Configure { ClientInstallFolder = NewDir() };
-			config.InstallLuncher();
+			config.InstallLauncher();
 			string installed = config.ClientInstallFolder + "/" + Path.GetFileName(Application.ExecutablePath);
 
 			Assert.True(File.Exists(installed));

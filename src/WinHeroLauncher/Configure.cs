@@ -14,7 +14,7 @@ namespace WinHeroLauncher {
 			Unregist,
 			Registed,
 		}
-		public enum EResist {
+		public enum ERegistResult {
 			Runas,
 			RunasCanceled,
 			Registed,
@@ -39,37 +39,37 @@ namespace WinHeroLauncher {
 			Instance = null;
 		}
 
-		public EResist Regist() {
+		public ERegistResult Regist() {
 			if (regStat == ERegistStat.None) {
 				ReadRegist();
 			}
 			if (regStat != ERegistStat.Registed) {
 				if (!IsAdministrator()) {
 					if (!Runasadmin("-reg")) {
-						return EResist.RunasCanceled;
+						return ERegistResult.RunasCanceled;
 					}
-					return EResist.Runas;
+					return ERegistResult.Runas;
 				} else {
 					Regist(false);
 				}
 			}
-			return EResist.Registed;
+			return ERegistResult.Registed;
 		}
-		public EResist Unregist() {
+		public ERegistResult Unregist() {
 			if (regStat == ERegistStat.None) {
 				ReadRegist();
 			}
 			if (regStat == ERegistStat.Registed) {
 				if (!IsAdministrator()) {
 					if (!Runasadmin("-unreg")) {
-						return EResist.RunasCanceled;
+						return ERegistResult.RunasCanceled;
 					}
-					return EResist.Runas;
+					return ERegistResult.Runas;
 				} else {
 					Regist(true);
 				}
 			}
-			return EResist.Unregisted;
+			return ERegistResult.Unregisted;
 		}
 
 		public static string GetProcessArg() {
@@ -78,12 +78,12 @@ namespace WinHeroLauncher {
 			}
 		}
 
-		public void InstallLuncher() {
-			string sorce = Application.ExecutablePath;
-			string fileName = Path.GetFileName(sorce);
+		public void InstallLauncher() {
+			string source = Application.ExecutablePath;
+			string fileName = Path.GetFileName(source);
 			string target = ClientInstallFolder + "/" + fileName;
 
-			File.Copy(sorce, target, true);
+			File.Copy(source, target, true);
 
 			Regist(false);
 		}

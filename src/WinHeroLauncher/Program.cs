@@ -42,8 +42,8 @@ namespace WinHeroLauncher {
 			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
 			CustomString.UpdateInit();
 
-			Configure cofig = new Configure();
-			cofig.ReadRegist();
+			Configure config = new Configure();
+			config.ReadRegist();
 			CommandParam param = ParseCommandLine(Environment.GetCommandLineArgs());
 			if (param == null) {
 				return;
@@ -70,12 +70,12 @@ namespace WinHeroLauncher {
 			}
 
 			if (param.isUnregist) {
-				cofig.Unregist();
+				config.Unregist();
 				return;
 			}
 
 			// Register uri scheme
-			if (string.IsNullOrEmpty(cofig.RegistLaunchPath)) {
+			if (string.IsNullOrEmpty(config.RegistLaunchPath)) {
 				if (!Configure.IsAdministrator()) {
 					Configure.Runasadmin(Configure.GetProcessArg());
 					return;
@@ -86,7 +86,7 @@ namespace WinHeroLauncher {
 						return;
 					}
 				}
-				cofig.InstallLuncher();
+				config.InstallLauncher();
 				return;
 			}
 			//ランチャ更新確認
@@ -132,11 +132,11 @@ namespace WinHeroLauncher {
 			m.ReleaseMutex();
 			m.Close();
 
-			if (!LauchClient(param.loginToken) && !isDownloadAbort) {
+			if (!LaunchClient(param.loginToken) && !isDownloadAbort) {
 				MessageBox.Show(CustomString.Msg_LaunchClientFaild, CustomString.AppName);
 			}
 		}
-		private static bool LauchClient(string arg) {
+		private static bool LaunchClient(string arg) {
 			string f = Path.GetDirectoryName(Configure.Instance.RegistLaunchPath) + "/" + CustomString.ClientExecute;
 			// トークンは1つの引数として渡す(Windowsのコマンドライン規則で引用符を付ける)。
 			string a = CustomString.ClientArgPref + (arg == null ? "" : " \"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"");
@@ -164,10 +164,10 @@ namespace WinHeroLauncher {
 				string a = args[i];
 				if (a.Length <= 1 || a[0] != '-') {
 					bool hit = false;
-					SchemaNode schemaNodeName = Configure.Instance.Nodes;
-					if (a.ToLower().IndexOf(schemaNodeName.Name.ToLower() + ":") == 0) {
+					SchemaNode schemaNode = Configure.Instance.Nodes;
+					if (a.ToLower().IndexOf(schemaNode.Name.ToLower() + ":") == 0) {
 						hit = true;
-						param.loginToken = Uri.UnescapeDataString(a.Substring(schemaNodeName.Name.Length + 1));
+						param.loginToken = Uri.UnescapeDataString(a.Substring(schemaNode.Name.Length + 1));
 						break;
 					}
 					if (!hit) {
@@ -237,8 +237,8 @@ namespace WinHeroLauncher {
 						}
 					}
 				}
-				Assembly test = Assembly.LoadFrom("CLRPlugin.dll");
-				Module mod = test.GetModule("CLRPlugin.dll");
+				Assembly plugin = Assembly.LoadFrom("CLRPlugin.dll");
+				Module mod = plugin.GetModule("CLRPlugin.dll");
 				Type type = mod.GetType("CLRPlugin.Plugin");
 				MethodInfo meth = type.GetMethod("RunAsDesktopUser");
 				object[] p = new object[2];

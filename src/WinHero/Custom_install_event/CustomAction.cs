@@ -33,33 +33,33 @@ namespace InstallerCustomAction
                 //ランチャーパス
                 string appPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);//実行ファイルのパスを取得する
                 string tempPath = System.IO.Path.GetTempFileName();                                                         //テンポラリパスを取得する
-                string tempPath2 = tempPath + ".bat";
+                string batPath = tempPath + ".bat";
                 string FileData = "";
                 //ゲームデータ(AssetsData,LocalSaveData)フォルダを削除対象
                 if (System.IO.Directory.Exists(GetAssetsDataPath())) {
                     FileData += "@rmdir /s /q \"" + GetAssetsDataPath() + "\"\r\n";
                 }
-                if (System.IO.Directory.Exists(GetLocaSaveDataPath())) {
-                    FileData += "@rmdir /s /q \"" + GetLocaSaveDataPath() + "\"\r\n";
+                if (System.IO.Directory.Exists(GetLocalSaveDataPath())) {
+                    FileData += "@rmdir /s /q \"" + GetLocalSaveDataPath() + "\"\r\n";
                 }
                 foreach (var deletePath in deleteFilesOrDir) {
-                    string deletePath2 = appPath + Path.DirectorySeparatorChar + deletePath;
-                    if (System.IO.File.Exists(deletePath2)) {
-                        FileData += "@del \"" + deletePath2 + "\"" + "\r\n";
+                    string fullPath = appPath + Path.DirectorySeparatorChar + deletePath;
+                    if (System.IO.File.Exists(fullPath)) {
+                        FileData += "@del \"" + fullPath + "\"" + "\r\n";
                     }
-                    else if (System.IO.Directory.Exists(deletePath2)) {
-                        FileData += "@rmdir /s /q \"" + deletePath2 + "\"" + "\r\n";
+                    else if (System.IO.Directory.Exists(fullPath)) {
+                        FileData += "@rmdir /s /q \"" + fullPath + "\"" + "\r\n";
                     }
                 }
                 //最後に自分自身も削除
                 if (!string.IsNullOrEmpty(FileData)) {
                     FileData += "@del \"" + tempPath + "\"" + "\r\n";
-                    System.IO.File.WriteAllText(tempPath2, FileData);
+                    System.IO.File.WriteAllText(batPath, FileData);
                     var processStartInfo = new System.Diagnostics.ProcessStartInfo()
                     {
                         UseShellExecute = true,
                         Verb = "runas",
-                        FileName = tempPath2,
+                        FileName = batPath,
                         WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
                     };
                     System.Diagnostics.Process.Start(processStartInfo);
@@ -71,7 +71,7 @@ namespace InstallerCustomAction
             }
         }
         string GetAssetsDataPath() { return GetLocalLowFolderPath() + Path.DirectorySeparatorChar + "Unity" + Path.DirectorySeparatorChar + companyName.ToUpper().Replace(".", "_") + "_" + productName + Path.DirectorySeparatorChar; }
-        string GetLocaSaveDataPath() { return GetLocalLowFolderPath() + Path.DirectorySeparatorChar + companyName.ToUpper().Replace(".", "_") + Path.DirectorySeparatorChar + productName + Path.DirectorySeparatorChar; }
+        string GetLocalSaveDataPath() { return GetLocalLowFolderPath() + Path.DirectorySeparatorChar + companyName.ToUpper().Replace(".", "_") + Path.DirectorySeparatorChar + productName + Path.DirectorySeparatorChar; }
         string GetLocalLowFolderPath() { return System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData) + "Low"; }
     }
 }
