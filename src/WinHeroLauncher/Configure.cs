@@ -121,7 +121,7 @@ namespace WinHeroLauncher {
 			SchemaNode s = new SchemaNode();
 			s.Name = CustomString.SchemaNodeName;
 			XmlSerializer xs = new XmlSerializer(typeof(SchemaNode));
-			using (StreamWriter sr = new StreamWriter("scm", false, new UTF8Encoding(false))) {
+			using (StreamWriter sr = new StreamWriter(Program.SCM_FILE, false, new UTF8Encoding(false))) {
 				xs.Serialize(sr, s);
 			}
 		}
@@ -166,7 +166,7 @@ namespace WinHeroLauncher {
 			// 消すフォルダの外で実行する(カレントディレクトリは削除できない)。
 			psi.WorkingDirectory = Path.GetTempPath();
 			psi.WindowStyle = ProcessWindowStyle.Hidden;
-			Process p = Process.Start(psi);
+			Process.Start(psi);
 		}
 
 		private void Regist(bool isRemove) {

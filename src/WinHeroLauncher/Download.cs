@@ -136,8 +136,7 @@ namespace WinHeroLauncher {
 			try {
 				var jser = new DataContractJsonSerializer(typeof(MetaVersionInfo));
 				using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(json))) {
-					var hoge = jser.ReadObject(ms) as MetaVersionInfo;
-					return hoge;
+					return jser.ReadObject(ms) as MetaVersionInfo;
 				}
 			} catch (Exception) {
 			}
@@ -168,8 +167,7 @@ namespace WinHeroLauncher {
 				}
 				var jser = new DataContractJsonSerializer(typeof(MetaVersionInfo));
 				using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(json))) {
-					var hoge = jser.ReadObject(ms) as MetaVersionInfo;
-					return hoge;
+					return jser.ReadObject(ms) as MetaVersionInfo;
 				}
 			} catch (Exception) {
 			}

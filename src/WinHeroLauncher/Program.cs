@@ -163,16 +163,12 @@ namespace WinHeroLauncher {
 			for (int i = 1; i < args.Length; i++) {
 				string a = args[i];
 				if (a.Length <= 1 || a[0] != '-') {
-					bool hit = false;
 					SchemaNode schemaNode = Configure.Instance.Nodes;
 					if (a.ToLower().IndexOf(schemaNode.Name.ToLower() + ":") == 0) {
-						hit = true;
 						param.loginToken = Uri.UnescapeDataString(a.Substring(schemaNode.Name.Length + 1));
 						break;
 					}
-					if (!hit) {
-						return null;
-					}
+					return null;
 				}
 
 				bool next = false;
